@@ -132,7 +132,6 @@ namespace Lorvirix.EpicLootRaritySets
         {
             RegisterLocalization();
             AbilityPanelController.RefreshLocalization();
-            PassiveStackPanelController.RefreshLocalization();
         }
 
         internal static void EnsureRegistered(Skills skills)

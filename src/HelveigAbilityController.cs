@@ -330,6 +330,7 @@ namespace Lorvirix.EpicLootRaritySets
                 return;
             }
 
+            DestroyUndeadSummon(player);
             float skillLevel = ClassSkillManager.GetSkillLevel(player, RequiredSet);
             GameObject prefab = GetUndeadSummonPrefab(skillLevel, out _undeadSummonKind, out _undeadSummonDisplayName);
             if (prefab == null)
@@ -348,7 +349,6 @@ namespace Lorvirix.EpicLootRaritySets
             Vector3 position = player.transform.position + forward * 2.2f + player.transform.right * 0.6f;
             TryProjectGround(position, out position);
 
-            DestroyUndeadSummon(player);
             _undeadSummon = UnityEngine.Object.Instantiate(prefab, position, Quaternion.LookRotation(forward));
             if (_undeadSummon == null)
             {

@@ -1,0 +1,76 @@
+// Stand-in for UnityEngine.UI (Graphic, Image, Text) and the UnityEngine.SceneManagement namespace. Nothing is
+// drawn: the components hold what the plug-in sets, for the HUD printout.
+namespace UnityEngine.UI
+{
+    public class Graphic : Behaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class Image : Graphic
+    {
+        public enum Type
+        {
+            Simple,
+            Sliced,
+            Tiled,
+            Filled,
+        }
+
+        public enum FillMethod
+        {
+            Horizontal,
+            Vertical,
+            Radial90,
+            Radial180,
+            Radial360,
+        }
+
+        public Sprite sprite { get; set; }
+        public Type type { get; set; }
+        public FillMethod fillMethod { get; set; }
+        public int fillOrigin { get; set; }
+        public float fillAmount { get; set; } = 1f;
+        public bool fillClockwise { get; set; } = true;
+        public bool preserveAspect { get; set; }
+    }
+
+    public class Text : Graphic
+    {
+        public string text { get; set; } = string.Empty;
+        public Font font { get; set; }
+        public int fontSize { get; set; } = 14;
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool supportRichText { get; set; } = true;
+        public bool resizeTextForBestFit { get; set; }
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
+        public float lineSpacing { get; set; } = 1f;
+    }
+}
+
+namespace UnityEngine
+{
+    public enum HorizontalWrapMode
+    {
+        Wrap,
+        Overflow,
+    }
+
+    public enum VerticalWrapMode
+    {
+        Truncate,
+        Overflow,
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    /// <summary>The plug-in only names this namespace; the stand-in world has one scene.</summary>
+    public static class SceneManager
+    {
+    }
+}
