@@ -101,8 +101,9 @@ namespace Lorvirix.EpicLootRaritySets
             LootContext context = Current;
             if (context == null || !string.Equals(context.ObjectName, name, StringComparison.OrdinalIgnoreCase))
             {
+                // EnableNaturalDrops also switches the boss rules: with it off no rule is active.
                 context = new LootContext { ObjectName = name };
-                context.Rule = name != null && Rules.TryGetValue(name, out BossDropRule rule) ? rule : null;
+                context.Rule = EpicLootRaritySetsPlugin.EnableNaturalDrops.Value && name != null && Rules.TryGetValue(name, out BossDropRule rule) ? rule : null;
             }
 
             context.Depth++;

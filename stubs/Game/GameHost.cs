@@ -102,6 +102,12 @@ namespace StandInGame
 
         public void Dispose()
         {
+            // The player logs out first, while the plug-in's hooks still stand.
+            if (Player != null)
+            {
+                UnityEngine.Object.DestroyImmediate(Player.gameObject);
+            }
+
             if (Plugin != null)
             {
                 UnityEngine.Object.DestroyImmediate(Plugin.gameObject);

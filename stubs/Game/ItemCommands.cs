@@ -36,7 +36,7 @@ namespace StandInGame
             return item;
         }
 
-        private static string Describe(ItemDrop.ItemData item)
+        internal static string Describe(ItemDrop.ItemData item)
         {
             string line = item.m_dropPrefab.name + ": " + item.GetDisplayName();
             MagicItem magicItem = item.GetMagicItem();

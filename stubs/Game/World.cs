@@ -20,7 +20,10 @@ namespace StandInGame
             ObjectDB objectDB = new GameObject("ObjectDB", typeof(ObjectDB)).GetComponent<ObjectDB>();
             ZNetScene scene = new GameObject("ZNetScene", typeof(ZNetScene)).GetComponent<ZNetScene>();
             new GameObject("GameCamera", typeof(GameCamera));
-            new GameObject("Hud", typeof(RectTransform), typeof(Hud));
+            RectTransform hudRect = new GameObject("Hud", typeof(RectTransform), typeof(Hud)).GetComponent<RectTransform>();
+            hudRect.anchorMin = Vector2.zero;
+            hudRect.anchorMax = Vector2.one;
+            hudRect.sizeDelta = Vector2.zero;
             InventoryGui inventoryGui = new GameObject("InventoryGui", typeof(InventoryGui)).GetComponent<InventoryGui>();
             GameObject textsDialog = new GameObject("TextsDialog", typeof(TextsDialog));
             textsDialog.transform.SetParent(inventoryGui.transform);
@@ -45,6 +48,13 @@ namespace StandInGame
             ItemDrop legs = AddItem(objectDB, scene, "ArmorBronzeLegs", "$item_legs_bronze", ItemDrop.ItemData.ItemType.Legs, 200f);
             legs.m_itemData.m_shared.m_armor = 8f;
             legs.m_itemData.m_shared.m_armorPerLevel = 2f;
+            foreach (ItemDrop piece in new[] { helmet, chest, legs })
+            {
+                // The bronze armour is one of the game's own (mundane) sets.
+                piece.m_itemData.m_shared.m_setName = "bronze";
+                piece.m_itemData.m_shared.m_setSize = 3;
+            }
+
             ItemDrop cape = AddItem(objectDB, scene, "CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 400f);
             cape.m_itemData.m_shared.m_armor = 1f;
             cape.m_itemData.m_shared.m_armorPerLevel = 1f;

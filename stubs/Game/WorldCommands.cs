@@ -40,7 +40,8 @@ namespace StandInGame
 
             Vector3 dropPoint = target.transform.position;
             HitData hit = new HitData();
-            hit.m_damage.m_blunt = target.GetHealth() + 1f;
+            // Far more than the creature's health, so no damage reduction (a scaled pet's) can keep it alive.
+            hit.m_damage.m_blunt = 1E+10f;
             hit.SetAttacker(host.Player);
             target.Damage(hit);
             Console.WriteLine(prefab + " died.");
@@ -59,7 +60,7 @@ namespace StandInGame
             }
         }
 
-        [Command("hurt", "<amount>", "the nearest enemy (or the world) hits the player for that much slash damage")]
+        [Command("hurt", "<amount>", "the nearest enemy (blockable) or the world hits the player for that much slash damage")]
         private static void Hurt(GameHost host, string[] args)
         {
             float amount = Commands.ParseFloat(args, 0);
@@ -74,6 +75,7 @@ namespace StandInGame
             if (attacker != null)
             {
                 hit.SetAttacker(attacker);
+                hit.m_blockable = true;
             }
 
             float before = player.GetHealth();

@@ -209,7 +209,7 @@ namespace UnityEngine
 
     /// <summary>
     /// Anchors, pivot, size and anchored position as the plug-in sets them. The screen rectangle
-    /// is worked out from the anchors within the parent (the root canvas fills the screen).
+    /// is worked out from the anchors within the parent (for a root, the screen) and the scales above.
     /// </summary>
     public class RectTransform : Transform
     {
@@ -250,10 +250,32 @@ namespace UnityEngine
         {
             get
             {
-                Rect parentRect = ParentScreenRect();
+                Rect parentRect = ParentRect();
                 float width = (anchorMax.x - anchorMin.x) * parentRect.width + sizeDelta.x;
                 float height = (anchorMax.y - anchorMin.y) * parentRect.height + sizeDelta.y;
                 return new Rect(-width * pivot.x, -height * pivot.y, width, height);
+            }
+        }
+
+        /// <summary>Screen pixels per local unit: the own scale times every RectTransform parent's.</summary>
+        internal float ScreenScale => localScale.x * (parent is RectTransform rectParent ? rectParent.ScreenScale : 1f);
+
+        /// <summary>The pivot on screen (origin bottom left): placed in the parent's rectangle, then through the parent's scale.</summary>
+        internal Vector2 ScreenPivot
+        {
+            get
+            {
+                Rect parentRect = ParentRect();
+                float localX = parentRect.x + parentRect.width * (anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x) + anchoredPosition.x;
+                float localY = parentRect.y + parentRect.height * (anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y) + anchoredPosition.y;
+                if (parent is RectTransform rectParent)
+                {
+                    Vector2 parentPivot = rectParent.ScreenPivot;
+                    float parentScale = rectParent.ScreenScale;
+                    return new Vector2(parentPivot.x + localX * parentScale, parentPivot.y + localY * parentScale);
+                }
+
+                return new Vector2(localX, localY);
             }
         }
 
@@ -262,19 +284,16 @@ namespace UnityEngine
         {
             get
             {
-                Rect parentRect = ParentScreenRect();
+                Vector2 screenPivot = ScreenPivot;
+                float scale = ScreenScale;
                 Rect local = rect;
-                float anchorX = parentRect.x + parentRect.width * (anchorMin.x + anchorMax.x) * 0.5f;
-                float anchorY = parentRect.y + parentRect.height * (anchorMin.y + anchorMax.y) * 0.5f;
-                float pivotX = anchorX + anchoredPosition.x + (anchorMax.x - anchorMin.x) * parentRect.width * (pivot.x - 0.5f);
-                float pivotY = anchorY + anchoredPosition.y + (anchorMax.y - anchorMin.y) * parentRect.height * (pivot.y - 0.5f);
-                float scale = localScale.x;
-                return new Rect(pivotX + local.x * scale, pivotY + local.y * scale, local.width * scale, local.height * scale);
+                return new Rect(screenPivot.x + local.x * scale, screenPivot.y + local.y * scale, local.width * scale, local.height * scale);
             }
         }
 
-        private Rect ParentScreenRect() =>
-            parent is RectTransform rectParent ? rectParent.ScreenRect : new Rect(0f, 0f, Screen.width, Screen.height);
+        /// <summary>The parent's local rectangle (relative to its pivot); the whole screen for a root.</summary>
+        private Rect ParentRect() =>
+            parent is RectTransform rectParent ? rectParent.rect : new Rect(0f, 0f, Screen.width, Screen.height);
     }
 
     public static class RectTransformUtility
@@ -294,11 +313,9 @@ namespace UnityEngine
                 return false;
             }
 
-            Rect screenRect = rect.ScreenRect;
-            float scale = rect.localScale.x == 0f ? 1f : rect.localScale.x;
-            float pivotX = screenRect.x + screenRect.width * rect.pivot.x;
-            float pivotY = screenRect.y + screenRect.height * rect.pivot.y;
-            localPoint = new Vector2((screenPoint.x - pivotX) / scale, (screenPoint.y - pivotY) / scale);
+            Vector2 screenPivot = rect.ScreenPivot;
+            float scale = rect.ScreenScale == 0f ? 1f : rect.ScreenScale;
+            localPoint = new Vector2((screenPoint.x - screenPivot.x) / scale, (screenPoint.y - screenPivot.y) / scale);
             return true;
         }
     }

@@ -607,6 +607,20 @@ namespace UnityEngine
 
         public Transform Find(string childName) => _children.FirstOrDefault(child => child.name == childName);
 
+        /// <summary>True when this is the parent itself or lies anywhere below it.</summary>
+        public bool IsChildOf(Transform parent)
+        {
+            for (Transform current = this; current != null; current = current.parent)
+            {
+                if (current == parent)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
         public void LookAt(Vector3 worldPosition) => forward = worldPosition - position;
 
         internal override void OnCloned()

@@ -1,3 +1,5 @@
+using HarmonyLib;
+using Lorvirix.EpicLootRaritySets;
 using StandInGame;
 using Xunit;
 
@@ -11,6 +13,16 @@ namespace EpicLootRaritySets.Tests
     {
         protected GameTest()
         {
+            // The pet command mode and the ability cooldowns are the plug-in's statics and would outlive
+            // a game in this process; each test starts as a freshly loaded plug-in would.
+            Traverse.Create(typeof(PetCommandController)).Field("_mode").SetValue(PetCommandController.CommandMode.Default);
+            Traverse helveig = Traverse.Create(typeof(HelveigAbilityController));
+            foreach (string cooldown in new[] { "_holyHealCooldown", "_holyStrikeCooldown", "_bloodRiteCooldown", "_undeadSummonCooldown" })
+            {
+                helveig.Field(cooldown).SetValue(0f);
+            }
+
+            helveig.Field("_rpcsRegistered").SetValue(false);
             Game = GameHost.Start();
         }
 

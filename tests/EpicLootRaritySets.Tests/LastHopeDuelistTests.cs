@@ -1,0 +1,107 @@
+using EpicLoot;
+using UnityEngine;
+using Xunit;
+
+namespace EpicLootRaritySets.Tests
+{
+    public class LastHopeDuelistTests : GameTest
+    {
+        private void EquipGirdle()
+        {
+            Game.Run("cheatlegendary MagicHeimdallGirdle");
+            Game.Run("magicitem Magic QuiverLeather");
+            Assert.Contains("Equipped", Game.Run("equip QuiverLeather"));
+        }
+
+        private void GivePlain(string prefabName, MagicItem magicItem = null)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            if (magicItem != null)
+            {
+                item.SaveMagicItem(magicItem);
+            }
+
+            Game.Player.GetInventory().AddItem(item);
+        }
+
+        [Fact]
+        public void LastHopeCancelsACriticalHitAndHealsToFull()
+        {
+            EquipGirdle();
+            Game.Run("spawn Troll");
+
+            string light = Game.Run("hurt 30");
+            Assert.Contains("health 100 -> 70", light);
+            Assert.DoesNotContain("Last Hope", light);
+
+            string critical = Game.Run("hurt 60");
+            Assert.Contains("[Message] Last Hope", critical);
+            Assert.Contains("health 70 -> 100", critical);
+        }
+
+        [Fact]
+        public void LastHopeOnCooldownDoesNotFireEvenAfterReequipping()
+        {
+            EquipGirdle();
+            Game.Run("spawn Troll");
+            Assert.Contains("Last Hope", Game.Run("hurt 80"));
+
+            Game.Run("unequip QuiverLeather");
+            Game.Run("equip QuiverLeather");
+            string second = Game.Run("hurt 80");
+            Assert.DoesNotContain("Last Hope", second);
+            Assert.Contains("health 100 -> 20", second);
+        }
+
+        [Fact]
+        public void LastHopeFiresFromLowHealthWhenTheEffectComesOn()
+        {
+            Game.Run("spawn Troll");
+            Assert.Contains("health 100 -> 20", Game.Run("hurt 80"));
+
+            Game.Run("cheatlegendary MagicHeimdallGirdle");
+            Game.Run("magicitem Magic QuiverLeather");
+            string later = Game.Run("equip QuiverLeather") + Game.Run("wait 1");
+            Assert.Contains("[Message] Last Hope", later);
+            Assert.Equal(100f, Game.Player.GetHealth());
+        }
+
+        [Fact]
+        public void DuelistRaisesTheTwoHandedBlockersBlockPowerWhileBlocking()
+        {
+            MagicItem duelistMaul = new MagicItem { Rarity = ItemRarity.Magic };
+            duelistMaul.Effects.Add(new MagicItemEffect(MagicEffectType.Duelist, 40f));
+            GivePlain("SledgeIron", duelistMaul);
+            Game.Run("equip SledgeIron");
+            Game.Run("hold Mouse1");
+            Game.Run("spawn Boar");
+
+            // SledgeIron: block power 30, deflection force 50, damage 45 (35 blunt + 10 lightning).
+            string status = Game.Run("status");
+            Assert.Contains("Magic effect Duelist: 40", status);
+            Assert.Matches("Blocking with [^:]+: block power 48, deflection force 59", status);
+            Assert.Contains("health 100 -> 100", Game.Run("hurt 40"));
+
+            GivePlain("SledgeIron");
+            Game.Run("equip Iron sledge");
+            Assert.Contains("block power 30, deflection force 50", Game.Run("status"));
+            Assert.Contains("health 100 -> 90", Game.Run("hurt 40"));
+        }
+
+        [Fact]
+        public void DuelistGivesNothingToAOneHandedBlocker()
+        {
+            MagicItem duelistSword = new MagicItem { Rarity = ItemRarity.Magic };
+            duelistSword.Effects.Add(new MagicItemEffect(MagicEffectType.Duelist, 50f));
+            GivePlain("SwordBronze", duelistSword);
+            Game.Run("equip SwordBronze");
+            Game.Run("hold Mouse1");
+
+            string status = Game.Run("status");
+            Assert.Contains("Magic effect Duelist: 50", status);
+            Assert.Contains("block power 10, deflection force 20", status);
+        }
+    }
+}
