@@ -82,17 +82,7 @@ namespace Lorvirix.EpicLootRaritySets
             BossSetDropController.Load();
 
             _harmony = new Harmony(PluginId);
-            foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(EpicLootRaritySetsPlugin).Assembly))
-            {
-                try
-                {
-                    _harmony.CreateClassProcessor(type).Patch();
-                }
-                catch (Exception ex)
-                {
-                    Log.LogError("Could not apply patch " + type.Name + ": " + ex.GetBaseException().Message);
-                }
-            }
+            _harmony.PatchAll(typeof(EpicLootRaritySetsPlugin).Assembly);
 
             Log.LogInfo(PluginName + " " + PluginVersion + " loaded.");
         }
@@ -176,8 +166,6 @@ namespace Lorvirix.EpicLootRaritySets
             AbilityPanelController.Update
         };
 
-        private static readonly bool[] LoggedFailures = new bool[Updates.Length];
-
         private static void Postfix(Player __instance)
         {
             if (__instance == null || __instance != Player.m_localPlayer)
@@ -185,21 +173,9 @@ namespace Lorvirix.EpicLootRaritySets
                 return;
             }
 
-            float dt = Time.deltaTime;
-            for (int index = 0; index < Updates.Length; index++)
+            foreach (Action<Player, float> update in Updates)
             {
-                try
-                {
-                    Updates[index](__instance, dt);
-                }
-                catch (Exception ex)
-                {
-                    if (!LoggedFailures[index])
-                    {
-                        LoggedFailures[index] = true;
-                        EpicLootRaritySetsPlugin.Log.LogError(Updates[index].Method.DeclaringType.Name + ".Update failed: " + ex);
-                    }
-                }
+                update(__instance, Time.deltaTime);
             }
         }
     }
@@ -212,8 +188,6 @@ namespace Lorvirix.EpicLootRaritySets
     [HarmonyPatch(typeof(Character), "Damage")]
     internal static class CharacterDamagePatch
     {
-        private static bool _loggedFailure;
-
         private static bool Prefix(Character __instance, HitData hit)
         {
             if (hit == null)
@@ -221,28 +195,15 @@ namespace Lorvirix.EpicLootRaritySets
                 return true;
             }
 
-            try
-            {
-                PetCommandController.ModifyCommandedPetOutgoingDamage(hit);
-                HelveigAbilityController.ModifyBodyguardOutgoingDamage(hit);
-                ClassPetScalingController.ModifyOutgoingDamage(hit);
-                ClassPetScalingController.ModifyIncomingDamage(__instance, hit);
-                HelveigAbilityController.ModifyIncomingDamage(__instance, hit);
+            PetCommandController.ModifyCommandedPetOutgoingDamage(hit);
+            HelveigAbilityController.ModifyBodyguardOutgoingDamage(hit);
+            ClassPetScalingController.ModifyOutgoingDamage(hit);
+            ClassPetScalingController.ModifyIncomingDamage(__instance, hit);
+            HelveigAbilityController.ModifyIncomingDamage(__instance, hit);
 
-                float damage = hit.m_damage.GetTotalDamage();
-                LastHopeController.TryTriggerFromIncomingHit(__instance as Player, hit);
-                return damage <= 0f || hit.m_damage.GetTotalDamage() > 0f;
-            }
-            catch (Exception ex)
-            {
-                if (!_loggedFailure)
-                {
-                    _loggedFailure = true;
-                    EpicLootRaritySetsPlugin.Log.LogError("Damage hook failed: " + ex);
-                }
-
-                return true;
-            }
+            float damage = hit.m_damage.GetTotalDamage();
+            LastHopeController.TryTriggerFromIncomingHit(__instance as Player, hit);
+            return damage <= 0f || hit.m_damage.GetTotalDamage() > 0f;
         }
     }
 

@@ -13,11 +13,11 @@ namespace EpicLootRaritySets.Tests
         [Fact]
         public void CompleteHelveigSetGivesTheClassBuffWithItsTooltip()
         {
-            Give("MagicHelveigHood", "HelmetBronze", "MagicHelveigRobe", "ArmorBronzeChest", "MagicHelveigLeggings", "ArmorBronzeLegs");
+            GiveAndEquip("MagicHelveigHood", "HelmetBronze", "MagicHelveigRobe", "ArmorBronzeChest", "MagicHelveigLeggings", "ArmorBronzeLegs");
             Game.Run("wait 1");
             Assert.DoesNotContain("Status effect Helveig:", Game.Run("status"));
 
-            Give("MagicHelveigMantle", "CapeDeerHide");
+            GiveAndEquip("MagicHelveigMantle", "CapeDeerHide");
             Game.Run("wait 1");
             Assert.Contains("Status effect Helveig: Helveig full set active. |  | Abilities: | Holy Heal: F1, 20 eitr, cooldown 12s", Game.Run("status"));
         }
@@ -69,7 +69,7 @@ namespace EpicLootRaritySets.Tests
         public void WithTwoCompleteSetsThePanelShowsTheFirstClassInItsOrder()
         {
             EquipHelveigSet();
-            Give("MagicHeimdallBulwark", "ShieldWood", "MagicHeimdallGirdle", "QuiverLeather");
+            GiveAndEquip("MagicHeimdallBulwark", "ShieldWood", "MagicHeimdallGirdle", "QuiverLeather");
             Game.Run("wait 1");
 
             string status = Game.Run("status");
@@ -100,24 +100,6 @@ namespace EpicLootRaritySets.Tests
             Game.Run("wait 1");
             Assert.DoesNotContain(Panel, Game.Run("hud"));
             Assert.DoesNotContain("Status effect Helveig:", Game.Run("status"));
-        }
-
-        private void EquipHelveigSet()
-        {
-            Give("MagicHelveigHood", "HelmetBronze", "MagicHelveigRobe", "ArmorBronzeChest",
-                "MagicHelveigLeggings", "ArmorBronzeLegs", "MagicHelveigMantle", "CapeDeerHide");
-            Game.Run("wait 1");
-        }
-
-        /// <summary>Rolls each (set item id, base) pair as a Magic item and equips it.</summary>
-        private void Give(params string[] idsAndBases)
-        {
-            for (int i = 0; i < idsAndBases.Length; i += 2)
-            {
-                Game.Run("cheatlegendary " + idsAndBases[i]);
-                Game.Run("magicitem Magic " + idsAndBases[i + 1]);
-                Game.Run("equip " + idsAndBases[i + 1]);
-            }
         }
 
         private void Drag(int fromX, int fromY, int toX, int toY)

@@ -28,6 +28,25 @@ namespace EpicLootRaritySets.Tests
 
         protected GameHost Game { get; }
 
+        /// <summary>Has Epic Loot roll each (set item id, base) pair as a Magic item and equips it.</summary>
+        protected void GiveAndEquip(params string[] idsAndBases)
+        {
+            for (int i = 0; i < idsAndBases.Length; i += 2)
+            {
+                Game.Run("cheatlegendary " + idsAndBases[i]);
+                Game.Run("magicitem Magic " + idsAndBases[i + 1]);
+                Game.Run("equip " + idsAndBases[i + 1]);
+            }
+        }
+
+        /// <summary>Equips the sample's four Magic Helveig pieces and lets the class activate.</summary>
+        protected void EquipHelveigSet()
+        {
+            GiveAndEquip("MagicHelveigHood", "HelmetBronze", "MagicHelveigRobe", "ArmorBronzeChest",
+                "MagicHelveigLeggings", "ArmorBronzeLegs", "MagicHelveigMantle", "CapeDeerHide");
+            Game.Run("wait 1");
+        }
+
         public void Dispose() => Game.Dispose();
     }
 }

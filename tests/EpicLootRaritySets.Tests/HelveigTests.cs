@@ -9,14 +9,6 @@ namespace EpicLootRaritySets.Tests
     /// <summary>Helveig's abilities and pets (jobs J15-J20) and the gates in front of them, played with the config's keys.</summary>
     public class HelveigTests : GameTest
     {
-        private static readonly string[][] SetPieces =
-        {
-            new[] { "MagicHelveigHood", "HelmetBronze" },
-            new[] { "MagicHelveigRobe", "ArmorBronzeChest" },
-            new[] { "MagicHelveigLeggings", "ArmorBronzeLegs" },
-            new[] { "MagicHelveigMantle", "CapeDeerHide" },
-        };
-
         [Fact]
         public void HolyHealHealsCostsEitrAndStartsItsCooldown()
         {
@@ -161,18 +153,6 @@ namespace EpicLootRaritySets.Tests
             Assert.Contains("Holy Strike: 6s cooldown.", Game.Run("key F3"));
             Assert.Equal(trollHealth, Creature("Troll").GetHealth());
             Assert.Equal(90f, Game.Player.GetEitr(), 1);
-        }
-
-        private void EquipHelveigSet()
-        {
-            foreach (string[] piece in SetPieces)
-            {
-                Game.Run("cheatlegendary " + piece[0]);
-                Game.Run("magicitem Magic " + piece[1]);
-                Game.Run("equip " + piece[1]);
-            }
-
-            Game.Run("wait 1");
         }
 
         private static Character Creature(string prefab)

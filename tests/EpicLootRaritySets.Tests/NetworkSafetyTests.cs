@@ -42,13 +42,7 @@ namespace EpicLootRaritySets.Tests
         [Fact]
         public void HelveigPetsSummonedAndDismissedOverAMinuteLeaveNoStaleEntries()
         {
-            foreach (string piece in new[] { "MagicHelveigHood HelmetBronze", "MagicHelveigRobe ArmorBronzeChest", "MagicHelveigLeggings ArmorBronzeLegs", "MagicHelveigMantle CapeDeerHide" })
-            {
-                string[] words = piece.Split(' ');
-                Game.Run("cheatlegendary " + words[0]);
-                Game.Run("magicitem Magic " + words[1]);
-                Game.Run("equip " + words[1]);
-            }
+            EquipHelveigSet();
 
             Game.Run("hold Mouse1");
             Assert.Contains("[Message] Summon Monster: ", Game.Run("key F4"));

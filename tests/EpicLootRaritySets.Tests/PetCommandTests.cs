@@ -9,26 +9,6 @@ namespace EpicLootRaritySets.Tests
     {
         private const string NoPets = "Mascotas: no hay mascotas activas.";
 
-        private static void EquipHelveigSet(GameHost game)
-        {
-            string[][] pieces =
-            {
-                new[] { "MagicHelveigHood", "HelmetBronze" },
-                new[] { "MagicHelveigRobe", "ArmorBronzeChest" },
-                new[] { "MagicHelveigLeggings", "ArmorBronzeLegs" },
-                new[] { "MagicHelveigMantle", "CapeDeerHide" },
-            };
-            foreach (string[] piece in pieces)
-            {
-                game.Run("cheatlegendary " + piece[0]);
-                game.Run("magicitem Magic " + piece[1]);
-                game.Run("equip " + piece[1]);
-            }
-
-            game.Run("wait 1");
-            Assert.Contains("Charred_Melee_Dyrnwyn", game.Run("pets"));
-        }
-
         private static Character Creature(string prefab) =>
             Character.GetAllCharacters().First(c => c.gameObject.name.StartsWith(prefab) && !c.IsDead());
 
@@ -42,7 +22,7 @@ namespace EpicLootRaritySets.Tests
         [Fact]
         public void CtrlMouseButtonsCommandTheBodyguardToAttackFollowAndGoFree()
         {
-            EquipHelveigSet(Game);
+            EquipHelveigSet();
             Game.Run("spawn Troll");
             Assert.Equal("Pet Free", HighlightedPetCell(Game.Run("hud")));
             Assert.DoesNotContain("Mascotas", Game.Run("key Mouse4"));
@@ -75,7 +55,7 @@ namespace EpicLootRaritySets.Tests
         [Fact]
         public void AnEnemyOffTheAimLineIsNotAttacked()
         {
-            EquipHelveigSet(Game);
+            EquipHelveigSet();
             Game.Run("spawn Troll");
             Player player = Game.Player;
             Creature("Troll").transform.position = player.transform.position + player.transform.forward * 12f + player.transform.right * 4f;
@@ -88,7 +68,7 @@ namespace EpicLootRaritySets.Tests
         [Fact]
         public void ForcedTargetThatDiesReturnsThePetsToFollow()
         {
-            EquipHelveigSet(Game);
+            EquipHelveigSet();
             Game.Run("spawn Boar");
             Game.Run("hold LeftControl");
             Assert.Contains("atacad Boar", Game.Run("key Mouse4"));
@@ -101,7 +81,7 @@ namespace EpicLootRaritySets.Tests
         [Fact]
         public void PetsToldToFollowDoNoDamageButAttackingPetsDo()
         {
-            EquipHelveigSet(Game);
+            EquipHelveigSet();
             Game.Run("spawn Troll");
             Character troll = Creature("Troll");
             Character bodyguard = Creature("Charred_Melee_Dyrnwyn");
