@@ -37,20 +37,12 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public enum DependencyFlags
-        {
-            HardDependency = 1,
-            SoftDependency = 2,
-        }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID)
         {
             this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
 
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -98,20 +90,9 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
 
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
 
         public void LogError(object data) => Log(LogLevel.Error, data);
-
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-    }
-
-    public static class Logger
-    {
-        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
     }
 }
 
@@ -180,8 +161,6 @@ namespace BepInEx.Configuration
             _value = defaultValue;
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -193,7 +172,6 @@ namespace BepInEx.Configuration
                 }
 
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }
@@ -233,8 +211,6 @@ namespace BepInEx.Configuration
 
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public IEnumerable<ConfigDefinition> Keys => _entries.Select(entry => entry.Definition);
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
@@ -260,12 +236,6 @@ namespace BepInEx.Configuration
             }
 
             return created;
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
-            return entry != null;
         }
 
         internal void OnSettingChanged()
@@ -369,10 +339,6 @@ namespace BepInEx.Configuration
 
         /// <summary>True on the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
 
         public override string ToString() =>
             MainKey == KeyCode.None ? "None" : string.Join(" + ", Modifiers.Concat(new[] { MainKey }).Select(key => key.ToString()));

@@ -10,11 +10,7 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
-        public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
     }
 
     /// <summary>Runs frames: every live behaviour's Start, FixedUpdate, Update and LateUpdate, then the destroys that are due.</summary>
@@ -93,9 +89,6 @@ namespace UnityEngine
                 RunFrame(dt);
             }
         }
-
-        /// <summary>Every live root object (objects with no parent), in creation order.</summary>
-        public static IReadOnlyList<GameObject> Roots => RootObjects.Where(o => o != null).ToList();
 
         /// <summary>Forgets every object and resets the clock, for a fresh world.</summary>
         public static void Reset()
@@ -283,36 +276,22 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Array.Empty<RaycastHit>();
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Array.Empty<Collider>();
-
         public static Collider[] OverlapSphere(Vector3 position, float radius) => Array.Empty<Collider>();
     }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-
-        public static void LogWarning(object message) => Console.WriteLine(message);
-
-        public static void LogError(object message) => Console.Error.WriteLine(message);
-
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 }

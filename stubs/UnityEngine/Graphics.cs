@@ -90,12 +90,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
-
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-
         public void Apply()
         {
         }
@@ -191,20 +185,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
-    }
-
-    public enum RenderMode
-    {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace,
-    }
-
-    public sealed class Canvas : Behaviour
-    {
-        public RenderMode renderMode { get; set; }
-        public int sortingOrder { get; set; }
     }
 
     /// <summary>
@@ -322,6 +302,5 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main { get; set; }
     }
 }

@@ -9,12 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags
-    {
-        None = 0,
-        HideAndDontSave = 61,
-    }
-
     public class Object
     {
         private static int _nextInstanceId = 1;
@@ -28,8 +22,6 @@ namespace UnityEngine
             get => _name;
             set => _name = value ?? string.Empty;
         }
-
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _instanceId;
 
@@ -76,10 +68,6 @@ namespace UnityEngine
             }
 
             obj.DestroyNow();
-        }
-
-        public static void DontDestroyOnLoad(Object target)
-        {
         }
 
         internal virtual void DestroyNow()
@@ -245,12 +233,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => _components.FirstOrDefault(c => !c.IsDestroyed && type.IsInstanceOfType(c));
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => _components.Where(c => !c.IsDestroyed).OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -293,9 +275,6 @@ namespace UnityEngine
 
             return default;
         }
-
-        public static GameObject Find(string name) =>
-            EngineLoop.RootObjects.FirstOrDefault(o => o != null && o.activeInHierarchy && o.name == name);
 
         internal override void DestroyNow()
         {
@@ -453,8 +432,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
 
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
-
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
@@ -512,8 +489,6 @@ namespace UnityEngine
             get => _parent;
             set => SetParent(value);
         }
-
-        public Transform root => _parent == null ? this : _parent.root;
 
         public int childCount => _children.Count;
 
@@ -596,15 +571,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetAsFirstSibling()
-        {
-            if (_parent != null)
-            {
-                _parent._children.Remove(this);
-                _parent._children.Insert(0, this);
-            }
-        }
-
         public Transform Find(string childName) => _children.FirstOrDefault(child => child.name == childName);
 
         /// <summary>True when this is the parent itself or lies anywhere below it.</summary>
@@ -620,8 +586,6 @@ namespace UnityEngine
 
             return false;
         }
-
-        public void LookAt(Vector3 worldPosition) => forward = worldPosition - position;
 
         internal override void OnCloned()
         {

@@ -19,22 +19,9 @@ namespace UnityEngine.UI
             Filled,
         }
 
-        public enum FillMethod
-        {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
-            Radial360,
-        }
-
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
-        public int fillOrigin { get; set; }
         public float fillAmount { get; set; } = 1f;
-        public bool fillClockwise { get; set; } = true;
-        public bool preserveAspect { get; set; }
     }
 
     public class Text : Graphic
@@ -44,11 +31,8 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
-        public float lineSpacing { get; set; } = 1f;
     }
 }
 
