@@ -18,11 +18,6 @@ namespace EpicLoot
         private static readonly ConditionalWeakTable<ItemDrop.ItemData, CachedMagicItem> Cache =
             new ConditionalWeakTable<ItemDrop.ItemData, CachedMagicItem>();
 
-        public static bool IsMagic(this ItemDrop.ItemData itemData)
-        {
-            return itemData.GetMagicItem() != null;
-        }
-
         public static bool IsMagic(this ItemDrop.ItemData itemData, out MagicItem magicItem)
         {
             magicItem = itemData.GetMagicItem();

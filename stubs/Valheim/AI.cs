@@ -42,8 +42,6 @@ public partial class BaseAI : MonoBehaviour
 
     public Character GetTargetCreature() => m_targetCreature != null ? m_targetCreature : null;
 
-    public bool IsAlerted() => m_alerted;
-
     public void StopMoving()
     {
         if (m_character != null)
@@ -225,6 +223,4 @@ public partial class Tameable : MonoBehaviour
             m_monsterAI.MakeTame();
         }
     }
-
-    public bool IsTamed() => m_character != null && m_character.IsTamed();
 }

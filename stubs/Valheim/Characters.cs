@@ -583,19 +583,6 @@ public partial class Player : Humanoid
 
     public float GetMaxStamina() => m_maxStamina;
 
-    public bool HaveStamina(float amount = 0f) => amount <= 0f ? m_stamina > 0f : m_stamina >= amount;
-
-    public void UseStamina(float v)
-    {
-        if (v <= 0f)
-        {
-            return;
-        }
-
-        m_stamina = Mathf.Max(0f, m_stamina - v);
-        m_staminaRegenTimer = m_regenDelay;
-    }
-
     public float GetEitr() => m_eitr;
 
     public float GetMaxEitr() => m_maxEitr;
@@ -638,11 +625,6 @@ public partial class Player : Humanoid
     }
 
     public bool NoCostCheat() => m_noPlacementCost;
-
-    public void SetNoPlacementCost(bool value)
-    {
-        m_noPlacementCost = value;
-    }
 
     public bool IsPVPEnabled() => m_pvp;
 

@@ -36,8 +36,6 @@ public partial class Hud : MonoBehaviour
     {
         m_eitrFlashTimer = 1f;
     }
-
-    public bool IsEitrBarFlashing() => m_eitrFlashTimer > 0f;
 }
 
 public partial class InventoryGui : MonoBehaviour
@@ -334,6 +332,4 @@ public static partial class ZInput
     public static bool GetButton(string name) => Buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
 
     public static bool GetButtonDown(string name) => Buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
-
-    public static bool GetButtonUp(string name) => Buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyUp(key);
 }

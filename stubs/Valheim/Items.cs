@@ -47,10 +47,8 @@ public partial class ItemDrop : MonoBehaviour
             TwoHandedWeaponLeft,
         }
 
-        public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
-        public int m_variant;
         public int m_worldLevel;
         public bool m_equipped;
         public GameObject m_dropPrefab;
@@ -98,12 +96,9 @@ public partial class ItemDrop : MonoBehaviour
         public partial class SharedData
         {
             public string m_name = string.Empty;
-            public string m_description = string.Empty;
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = Array.Empty<Sprite>();
-            public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_weight = 1f;
             public bool m_useDurability;
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
@@ -146,17 +141,6 @@ public partial class Inventory
         }
 
         m_inventory.Add(item);
-        return true;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item))
-        {
-            return false;
-        }
-
-        item.m_equipped = false;
         return true;
     }
 
@@ -217,8 +201,6 @@ public partial class ObjectDB : MonoBehaviour
 public partial class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;

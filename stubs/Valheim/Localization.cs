@@ -92,8 +92,6 @@ public partial class Localization
 
     public string GetSelectedLanguage() => m_selectedLanguage;
 
-    public List<string> GetLanguages() => new List<string>(Languages);
-
     /// <summary>Switches to a known language (loading its words) and raises OnLanguageChange; false for an unknown one.</summary>
     public bool SelectLanguage(string language)
     {

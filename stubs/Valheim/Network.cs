@@ -41,7 +41,6 @@ public partial class ZDO
 {
     public ZDOID m_uid;
 
-    private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
     private int m_prefab;
     private long m_owner;
     private Vector3 m_position;
@@ -56,14 +55,10 @@ public partial class ZDO
     /// <summary>Whether the object is kept when the world is saved.</summary>
     public bool Persistent { get; set; } = true;
 
-    public int GetPrefab() => m_prefab;
-
     public void SetPrefab(int prefab)
     {
         m_prefab = prefab;
     }
-
-    public Vector3 GetPosition() => m_position;
 
     public long GetOwner() => m_owner;
 
@@ -74,36 +69,10 @@ public partial class ZDO
 
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
-    public bool IsValid() => m_valid;
-
     internal void Invalidate()
     {
         m_valid = false;
     }
-
-    public void Set(string name, float value) => m_values[name] = value;
-
-    public void Set(string name, int value) => m_values[name] = value;
-
-    public void Set(string name, long value) => m_values[name] = value;
-
-    public void Set(string name, bool value) => m_values[name] = value;
-
-    public void Set(string name, string value) => m_values[name] = value;
-
-    public void Set(string name, Vector3 value) => m_values[name] = value;
-
-    public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name, out object value) && value is float f ? f : defaultValue;
-
-    public int GetInt(string name, int defaultValue = 0) => m_values.TryGetValue(name, out object value) && value is int i ? i : defaultValue;
-
-    public long GetLong(string name, long defaultValue = 0L) => m_values.TryGetValue(name, out object value) && value is long l ? l : defaultValue;
-
-    public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out object value) && value is bool b ? b : defaultValue;
-
-    public string GetString(string name, string defaultValue = "") => m_values.TryGetValue(name, out object value) && value is string s ? s : defaultValue;
-
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => m_values.TryGetValue(name, out object value) && value is Vector3 v ? v : defaultValue;
 }
 
 public partial class ZDOMan
@@ -199,8 +168,6 @@ public partial class ZNetScene : MonoBehaviour
     {
         m_instances[zdo] = nview;
     }
-
-    public int GetInstanceCount() => m_instances.Count;
 
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view.gameObject : null;
 
@@ -305,16 +272,10 @@ public partial class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() => m_zdo;
 
-    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
-
-    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-
     public void ResetZDO()
     {
         m_zdo = null;
     }
-
-    public string GetPrefabName() => GetPrefabName(gameObject);
 
     /// <summary>An object's prefab name: its name without the clone suffix.</summary>
     public static string GetPrefabName(GameObject go)
@@ -339,12 +300,6 @@ public partial class ZRoutedRpc
 
     public static ZRoutedRpc instance { get; private set; }
 
-    public void Register(string name, Action<long> f) => Add(name, f);
-
-    public void Register<T>(string name, Action<long, T> f) => Add(name, f);
-
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
-
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
 
     /// <summary>Calls the named function on the target peer; here only this peer exists, so it runs at once when the target is this peer or everybody.</summary>
@@ -365,8 +320,6 @@ public partial class ZRoutedRpc
         Array.Copy(parameters, 0, arguments, 1, parameters.Length);
         function.DynamicInvoke(arguments);
     }
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
 
     private void Add(string name, Delegate function)
     {

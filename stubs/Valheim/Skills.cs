@@ -54,18 +54,7 @@ public partial class Skills : MonoBehaviour
         }
     }
 
-    public void Save(ZPackage pkg)
-    {
-        pkg.Write(m_skillData.Count);
-        foreach (KeyValuePair<SkillType, Skill> pair in m_skillData)
-        {
-            pkg.Write((int)pair.Key);
-            pkg.Write(pair.Value.m_level);
-            pkg.Write(pair.Value.m_accumulator);
-        }
-    }
-
-    /// <summary>Replaces the skill data with what Save wrote; skills without a definition are skipped.</summary>
+    /// <summary>Replaces the skill data with the saved data in the package; skills without a definition are skipped.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg)
     {
@@ -292,11 +281,10 @@ public partial class Skills : MonoBehaviour
     }
 }
 
-/// <summary>Stand-in for Valheim's ZPackage: a byte buffer that values are written to and read back from in order.</summary>
+/// <summary>Stand-in for Valheim's ZPackage: a byte buffer whose values are read back in order.</summary>
 public partial class ZPackage
 {
     private readonly MemoryStream m_stream;
-    private readonly BinaryWriter m_writer;
     private readonly BinaryReader m_reader;
 
     public ZPackage()
@@ -309,17 +297,10 @@ public partial class ZPackage
         m_stream = new MemoryStream();
         m_stream.Write(data, 0, data.Length);
         m_stream.Position = 0;
-        m_writer = new BinaryWriter(m_stream);
         m_reader = new BinaryReader(m_stream);
     }
-
-    public void Write(int data) => m_writer.Write(data);
-
-    public void Write(float data) => m_writer.Write(data);
 
     public int ReadInt() => m_reader.ReadInt32();
 
     public float ReadSingle() => m_reader.ReadSingle();
-
-    public byte[] GetArray() => m_stream.ToArray();
 }

@@ -116,11 +116,7 @@ public partial class SEMan
         return true;
     }
 
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se != null && RemoveStatusEffect(se.NameHash(), quiet);
-
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(effect => effect.NameHash() == nameHash);
-
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
