@@ -11,8 +11,6 @@ public partial class Hud : MonoBehaviour
 {
     public static Hud instance;
 
-    private float m_eitrFlashTimer;
-
     private void Awake()
     {
         instance = this;
@@ -26,15 +24,9 @@ public partial class Hud : MonoBehaviour
         }
     }
 
-    private void Update()
-    {
-        m_eitrFlashTimer = Mathf.Max(0f, m_eitrFlashTimer - Time.deltaTime);
-    }
-
-    /// <summary>Flashes the eitr bar for a moment (not enough eitr).</summary>
+    /// <summary>Flashes the eitr bar (not enough eitr); nothing is drawn in the stand-in.</summary>
     public void EitrBarEmptyFlash()
     {
-        m_eitrFlashTimer = 1f;
     }
 }
 

@@ -41,24 +41,15 @@ public partial class ZDO
 {
     public ZDOID m_uid;
 
-    private int m_prefab;
     private long m_owner;
-    private Vector3 m_position;
-    private bool m_valid = true;
 
-    public ZDO(ZDOID uid, Vector3 position)
+    public ZDO(ZDOID uid)
     {
         m_uid = uid;
-        m_position = position;
     }
 
     /// <summary>Whether the object is kept when the world is saved.</summary>
     public bool Persistent { get; set; } = true;
-
-    public void SetPrefab(int prefab)
-    {
-        m_prefab = prefab;
-    }
 
     public long GetOwner() => m_owner;
 
@@ -68,11 +59,6 @@ public partial class ZDO
     }
 
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-
-    internal void Invalidate()
-    {
-        m_valid = false;
-    }
 }
 
 public partial class ZDOMan
@@ -92,10 +78,9 @@ public partial class ZDOMan
 
     public static long GetSessionID() => SessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO()
     {
-        ZDO zdo = new ZDO(new ZDOID(SessionID, m_nextUid++), position);
-        zdo.SetPrefab(prefabHash);
+        ZDO zdo = new ZDO(new ZDOID(SessionID, m_nextUid++));
         zdo.SetOwner(SessionID);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
@@ -112,7 +97,6 @@ public partial class ZDOMan
         }
 
         m_objectsByID.Remove(zdo.m_uid);
-        zdo.Invalidate();
     }
 
     public int GetObjectCount() => m_objectsByID.Count;
@@ -255,7 +239,7 @@ public partial class ZNetView : MonoBehaviour
             return;
         }
 
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo = ZDOMan.instance.CreateNewZDO();
         m_zdo.Persistent = m_persistent;
         if (ZNetScene.instance != null)
         {
