@@ -1,6 +1,7 @@
 // The stand-in game's small world: the game's singletons, item, station, creature and effect
 // prefabs (under an inactive prefab root, registered in ObjectDB and ZNetScene), recipes, the
-// local player and creatures spawned in front of it. Built with the Valheim stand-in's members.
+// local player and creatures spawned in front of it, each with the capsule collider that casts
+// hit. Built with the Valheim stand-in's members.
 using UnityEngine;
 
 namespace StandInGame
@@ -90,14 +91,14 @@ namespace StandInGame
             AddRecipe(objectDB, shield, workbench, 1);
             AddRecipe(objectDB, quiver, workbench, 2);
 
-            AddCreature(scene, "Boar", "$enemy_boar", Character.Faction.AnimalsVeg, 10f, 5f).gameObject.AddComponent<Tameable>();
-            AddCreature(scene, "Troll", "$enemy_troll", Character.Faction.ForestMonsters, 600f, 20f);
-            AddCreature(scene, "Eikthyr", "$enemy_eikthyr", Character.Faction.Boss, 500f, 15f).m_boss = true;
-            AddCreature(scene, "Ent", "$enemy_ent", Character.Faction.ForestMonsters, 300f, 20f);
-            AddCreature(scene, "Abomination", "$enemy_abomination", Character.Faction.ForestMonsters, 800f, 30f);
-            AddCreature(scene, "ElakingMole", "$enemy_elakingmole", Character.Faction.MistlandsMonsters, 400f, 25f);
-            AddCreature(scene, "FallenValkyrie", "$enemy_fallenvalkyrie", Character.Faction.Undead, 1000f, 30f);
-            AddCreature(scene, "Charred_Melee_Dyrnwyn", "$enemy_charred_dyrnwyn", Character.Faction.Demon, 700f, 25f);
+            AddCreature(scene, "Boar", "$enemy_boar", Character.Faction.AnimalsVeg, 10f, 5f, 0.4f).gameObject.AddComponent<Tameable>();
+            AddCreature(scene, "Troll", "$enemy_troll", Character.Faction.ForestMonsters, 600f, 20f, 1f);
+            AddCreature(scene, "Eikthyr", "$enemy_eikthyr", Character.Faction.Boss, 500f, 15f, 1f).m_boss = true;
+            AddCreature(scene, "Ent", "$enemy_ent", Character.Faction.ForestMonsters, 300f, 20f, 0.8f);
+            AddCreature(scene, "Abomination", "$enemy_abomination", Character.Faction.ForestMonsters, 800f, 30f, 1f);
+            AddCreature(scene, "ElakingMole", "$enemy_elakingmole", Character.Faction.MistlandsMonsters, 400f, 25f, 0.5f);
+            AddCreature(scene, "FallenValkyrie", "$enemy_fallenvalkyrie", Character.Faction.Undead, 1000f, 30f, 0.4f);
+            AddCreature(scene, "Charred_Melee_Dyrnwyn", "$enemy_charred_dyrnwyn", Character.Faction.Demon, 700f, 25f, 0.2f);
 
             AddEffect(scene, "vfx_StaffSkeleton", 5f);
             AddEffect(scene, "fx_DvergerMage_Support", 5f);
@@ -110,6 +111,7 @@ namespace StandInGame
             playerObject.SetActive(false);
             playerObject.AddComponent<ZNetView>();
             Player player = playerObject.AddComponent<Player>();
+            AddCollider(playerObject, 0.2f);
             player.m_name = "Player";
             player.m_faction = Character.Faction.Players;
             player.m_health = 100f;
@@ -207,11 +209,12 @@ namespace StandInGame
             objectDB.m_recipes.Add(recipe);
         }
 
-        private static Character AddCreature(ZNetScene scene, string prefabName, string name, Character.Faction faction, float health, float attackDamage)
+        private static Character AddCreature(ZNetScene scene, string prefabName, string name, Character.Faction faction, float health, float attackDamage, float radius)
         {
             GameObject prefab = CreatePrefab(prefabName);
             prefab.AddComponent<ZNetView>();
             Character character = prefab.AddComponent<Character>();
+            AddCollider(prefab, radius);
             character.m_name = name;
             character.m_faction = faction;
             character.m_health = health;
@@ -219,6 +222,14 @@ namespace StandInGame
             ai.m_attackDamage = attackDamage;
             scene.m_prefabs.Add(prefab);
             return character;
+        }
+
+        /// <summary>Gives a character the upright capsule of its girth that casts hit, two metres tall on its feet.</summary>
+        private static void AddCollider(GameObject character, float radius)
+        {
+            CapsuleCollider collider = character.AddComponent<CapsuleCollider>();
+            collider.center = Vector3.up;
+            collider.radius = radius;
         }
 
         private static void AddEffect(ZNetScene scene, string prefabName, float timeout)

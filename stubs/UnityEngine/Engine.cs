@@ -265,23 +265,61 @@ namespace UnityEngine
         public Transform transform => collider != null ? collider.transform : null;
     }
 
-    /// <summary>The stand-in world has no colliders, so physics queries find nothing; the plug-in falls back to distance searches.</summary>
+    /// <summary>
+    /// The characters' capsules are the stand-in world's only colliders (it has no ground): a cast
+    /// hits each live collider it passes within reach of, stepping along its length.
+    /// </summary>
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
 
+        private const float CastStep = 0.05f;
+
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Array.Empty<RaycastHit>();
+            SphereCastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Array.Empty<RaycastHit>();
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            Vector3 step = direction.normalized;
+            List<RaycastHit> hits = new List<RaycastHit>();
+            foreach (CapsuleCollider collider in EngineLoop.RootObjects.ToArray().SelectMany(root => root.GetComponentsInChildren<CapsuleCollider>()))
+            {
+                for (float distance = 0f; distance <= maxDistance; distance += CastStep)
+                {
+                    Vector3 point = origin + step * distance;
+                    if (collider.IsWithin(point, radius))
+                    {
+                        hits.Add(new RaycastHit { collider = collider, point = point, distance = distance });
+                        break;
+                    }
+                }
+            }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius) => Array.Empty<Collider>();
+            return hits.ToArray();
+        }
     }
 
     public class Collider : Component
     {
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+    }
+
+    /// <summary>An upright capsule (the stand-in ignores its object's rotation) around center, its height end to end.</summary>
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+
+        public float radius { get; set; } = 0.5f;
+
+        public float height { get; set; } = 2f;
+
+        internal bool IsWithin(Vector3 point, float margin)
+        {
+            Vector3 middle = transform.position + center;
+            float halfAxis = Mathf.Max(0f, height / 2f - radius);
+            Vector3 nearest = new Vector3(middle.x, Mathf.Clamp(point.y, middle.y - halfAxis, middle.y + halfAxis), middle.z);
+            return (point - nearest).sqrMagnitude <= (radius + margin) * (radius + margin);
+        }
     }
 
     public class Rigidbody : Component

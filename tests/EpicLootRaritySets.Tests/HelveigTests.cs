@@ -22,6 +22,25 @@ namespace EpicLootRaritySets.Tests
         }
 
         [Fact]
+        public void HolyHealHealsTheWoundedAllyAheadAndNotThePlayer()
+        {
+            EquipHelveigSet();
+            Game.Run("raiseskill Helveig 30");
+            Game.Run("hold Mouse1");
+            Game.Run("key F4");
+            Game.Run("release Mouse1");
+            Game.Run("spawn Troll");
+            Game.Run("wait 3");
+            Game.Run("hurt 40");
+            float monsterHealth = Creature("Abomination").GetHealth();
+            float playerHealth = Game.Player.GetHealth();
+
+            Assert.Contains("Holy Heal: aliado +", Game.Run("key F1"));
+            Assert.True(Creature("Abomination").GetHealth() > monsterHealth);
+            Assert.Equal(playerHealth, Game.Player.GetHealth(), 1);
+        }
+
+        [Fact]
         public void HolyStrikeHitsTheTrollWithFireAndSpirit()
         {
             EquipHelveigSet();
