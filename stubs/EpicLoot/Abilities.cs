@@ -1,5 +1,5 @@
 // Stand-in for Epic Loot's abilities: ability definitions from baseconfig/abilities.json, the
-// ability a player has while an effect gives it (with its cooldown), and its HUD icon.
+// ability a player has while an effect gives it (with its cooldown), and the ability bar of HUD icons.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -118,6 +118,57 @@ namespace EpicLoot.Abilities
 
             Icon.sprite = API.GetAsset<Sprite>(ability.AbilityDef.IconAsset);
             Icon.color = ability.IsOnCooldown() ? new Color(0.5f, 0.5f, 0.5f, 1f) : Color.white;
+        }
+    }
+
+    /// <summary>Epic Loot's ability bar on the Hud: one AbilityIcon for each ability the local player has, refreshed every frame.</summary>
+    public class AbilityBar : MonoBehaviour
+    {
+        private readonly List<AbilityIcon> _icons = new List<AbilityIcon>();
+
+        internal static void AddTo(Hud hud)
+        {
+            if (hud != null)
+            {
+                new GameObject("EpicLootAbilityBar", typeof(RectTransform), typeof(AbilityBar)).transform.SetParent(hud.transform, false);
+            }
+        }
+
+        private void Update()
+        {
+            List<Ability> abilities = new List<Ability>();
+            Player player = Player.m_localPlayer;
+            if (player != null)
+            {
+                foreach (MagicItemEffect effect in player.GetAllActiveMagicEffects())
+                {
+                    Ability ability = player.GetAbility(MagicItemEffectDefinitions.Get(effect.EffectType)?.Ability);
+                    if (ability != null && !abilities.Contains(ability))
+                    {
+                        abilities.Add(ability);
+                    }
+                }
+            }
+
+            while (_icons.Count > abilities.Count)
+            {
+                Destroy(_icons[_icons.Count - 1].gameObject);
+                _icons.RemoveAt(_icons.Count - 1);
+            }
+
+            while (_icons.Count < abilities.Count)
+            {
+                GameObject iconObject = new GameObject("AbilityIcon", typeof(RectTransform), typeof(Image), typeof(AbilityIcon));
+                iconObject.transform.SetParent(transform, false);
+                AbilityIcon icon = iconObject.GetComponent<AbilityIcon>();
+                icon.Icon = iconObject.GetComponent<Image>();
+                _icons.Add(icon);
+            }
+
+            for (int i = 0; i < abilities.Count; i++)
+            {
+                _icons[i].Refresh(abilities[i]);
+            }
         }
     }
 }

@@ -51,8 +51,9 @@ namespace EpicLoot
 
         /// <summary>
         /// Epic Loot's start: (re)loads its data from the current config folder, clears cheats and
-        /// ability state, adds its words to the localization and hooks its compendium topics into
-        /// the texts dialog. The host calls it once the world's singletons exist.
+        /// ability state, adds its words to the localization, hooks its compendium topics into the
+        /// texts dialog and puts its ability bar on the Hud. The host calls it once the world's
+        /// singletons exist.
         /// </summary>
         public static void Initialize()
         {
@@ -63,6 +64,7 @@ namespace EpicLoot
             PlayerExtensions.ClearAbilities();
             AddWords();
             PatchTextsDialog();
+            AbilityBar.AddTo(Hud.instance);
         }
 
         /// <summary>Loads the data files when nothing, or another config folder, was loaded before.</summary>

@@ -50,7 +50,7 @@ namespace StandInGame
             host.Frame();
         }
 
-        [Command("hud", "", "prints the HUD: its active elements with their texts, icons and bars")]
+        [Command("hud", "", "prints the HUD: its active elements with their texts, icon sprites (greyed when dimmed) and bars")]
         private static void Hud(GameHost host, string[] args)
         {
             if (global::Hud.instance == null)
@@ -85,6 +85,12 @@ namespace StandInGame
             }
 
             Image image = node.GetComponent<Image>();
+            if (image != null && image.sprite != null && image.sprite.texture != null && !string.IsNullOrEmpty(image.sprite.texture.name))
+            {
+                Color color = image.color;
+                line += " [sprite " + image.sprite.texture.name + (color.r < 1f && color.g < 1f && color.b < 1f ? ", greyed" : string.Empty) + "]";
+            }
+
             if (image != null && image.type == Image.Type.Filled)
             {
                 line += " [fill " + image.fillAmount.ToString("0.00", CultureInfo.InvariantCulture) + "]";

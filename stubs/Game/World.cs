@@ -14,7 +14,6 @@ namespace StandInGame
         public static void Build()
         {
             Localization.Initialize();
-            EpicLoot.EpicLoot.Initialize();
             new ZDOMan();
             new ZRoutedRpc();
             new GameObject("_GameMain", typeof(Game));
@@ -25,6 +24,7 @@ namespace StandInGame
             hudRect.anchorMin = Vector2.zero;
             hudRect.anchorMax = Vector2.one;
             hudRect.sizeDelta = Vector2.zero;
+            EpicLoot.EpicLoot.Initialize();
             InventoryGui inventoryGui = new GameObject("InventoryGui", typeof(InventoryGui)).GetComponent<InventoryGui>();
             GameObject textsDialog = new GameObject("TextsDialog", typeof(TextsDialog));
             textsDialog.transform.SetParent(inventoryGui.transform);

@@ -80,6 +80,7 @@ namespace StandInGame
 
             float before = player.GetHealth();
             player.Damage(hit);
+            host.Frame();
             Console.WriteLine((attacker != null ? Name(attacker) : "Something") + " hits you for " + amount.ToString("0.#", CultureInfo.InvariantCulture)
                 + ": health " + before.ToString("0.#", CultureInfo.InvariantCulture) + " -> " + player.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + ".");
         }

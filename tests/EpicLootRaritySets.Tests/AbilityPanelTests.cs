@@ -34,6 +34,7 @@ namespace EpicLootRaritySets.Tests
             Assert.Contains("KeyText: \"F2\"", Cell(hud, "Blood Rite"));
             Assert.Contains("KeyText: \"Alt\"", Cell(hud, "Holy Strike"));
             Assert.Contains("KeyText: \"Blk+F4\"", Cell(hud, "Summon Monster"));
+            Assert.Contains("Icon [sprite pet_attack]", Cell(hud, "Pet Attack"));
 
             Game.Run("key F1");
             Assert.Contains("CooldownText: \"12s\"", Cell(Game.Run("hud"), "Holy Heal"));

@@ -42,6 +42,18 @@ namespace EpicLootRaritySets.Tests
         }
 
         [Fact]
+        public void EpicLootsAbilityBarShowsThePluginsLastHopeIconGreyedOnCooldown()
+        {
+            Assert.DoesNotContain("AbilityIcon", Game.Run("hud"));
+            EquipGirdle();
+            Assert.Contains("AbilityIcon [sprite LastHopeIcon]", Game.Run("hud"));
+
+            Game.Run("spawn Troll");
+            Game.Run("hurt 80");
+            Assert.Contains("AbilityIcon [sprite LastHopeIcon, greyed]", Game.Run("hud"));
+        }
+
+        [Fact]
         public void LastHopeOnCooldownDoesNotFireEvenAfterReequipping()
         {
             EquipGirdle();
