@@ -168,11 +168,6 @@ namespace Lorvirix.EpicLootRaritySets
 
         private static void Postfix(Player __instance)
         {
-            if (__instance == null || __instance != Player.m_localPlayer)
-            {
-                return;
-            }
-
             foreach (Action<Player, float> update in Updates)
             {
                 update(__instance, Time.deltaTime);
@@ -183,27 +178,19 @@ namespace Lorvirix.EpicLootRaritySets
     /// <summary>
     /// Adjusts every hit before the game applies it: the attacker's side first (commanded pets held
     /// back, bodyguard and pet damage scaling), then the target's (pet damage reduction, Blood
-    /// Aegis), and last Last Hope, which sees the final damage. A hit Last Hope cancels is skipped.
+    /// Aegis), and last Last Hope, which sees the final damage.
     /// </summary>
     [HarmonyPatch(typeof(Character), "Damage")]
     internal static class CharacterDamagePatch
     {
-        private static bool Prefix(Character __instance, HitData hit)
+        private static void Prefix(Character __instance, HitData hit)
         {
-            if (hit == null)
-            {
-                return true;
-            }
-
             PetCommandController.ModifyCommandedPetOutgoingDamage(hit);
             HelveigAbilityController.ModifyBodyguardOutgoingDamage(hit);
             ClassPetScalingController.ModifyOutgoingDamage(hit);
             ClassPetScalingController.ModifyIncomingDamage(__instance, hit);
             HelveigAbilityController.ModifyIncomingDamage(__instance, hit);
-
-            float damage = hit.m_damage.GetTotalDamage();
             LastHopeController.TryTriggerFromIncomingHit(__instance as Player, hit);
-            return damage <= 0f || hit.m_damage.GetTotalDamage() > 0f;
         }
     }
 
