@@ -65,12 +65,9 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        Fatal,
         Error,
         Warning,
-        Message,
         Info,
-        Debug,
     }
 
     /// <summary>Prints each message as "[Level:Source] message".</summary>

@@ -13,7 +13,6 @@ namespace EpicLoot.Abilities
     public class AbilityDefinition
     {
         public string ID;
-        public string Name;
         /// <summary>The name of the sprite registered through API.RegisterAsset.</summary>
         public string IconAsset;
         /// <summary>Seconds before the ability can be used again.</summary>

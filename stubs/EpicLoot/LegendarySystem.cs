@@ -18,7 +18,6 @@ namespace EpicLoot.LegendarySystem
     {
         public string ID;
         public string Name;
-        public string Description;
         public MagicItemEffectRequirements Requirements;
         public List<GuaranteedMagicEffect> GuaranteedMagicEffects = new List<GuaranteedMagicEffect>();
         public int GuaranteedEffectCount;

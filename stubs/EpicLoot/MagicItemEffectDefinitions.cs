@@ -144,7 +144,6 @@ namespace EpicLoot
         public string Type;
         /// <summary>Text shown for the effect; {0} is replaced by the value. May be a $ localization key.</summary>
         public string DisplayText;
-        public string Description;
         public MagicItemEffectRequirements Requirements = new MagicItemEffectRequirements();
         /// <summary>Value range per rarity; an effect without any ranges is a plain flag (value 1).</summary>
         public Dictionary<ItemRarity, ValueDef> ValuesPerRarity = new Dictionary<ItemRarity, ValueDef>();

@@ -93,7 +93,7 @@ namespace StandInGame
 
             AddCreature(scene, "Boar", "$enemy_boar", Character.Faction.AnimalsVeg, 10f, 5f, 0.4f).gameObject.AddComponent<Tameable>();
             AddCreature(scene, "Troll", "$enemy_troll", Character.Faction.ForestMonsters, 600f, 20f, 1f);
-            AddCreature(scene, "Eikthyr", "$enemy_eikthyr", Character.Faction.Boss, 500f, 15f, 1f).m_boss = true;
+            AddCreature(scene, "Eikthyr", "$enemy_eikthyr", Character.Faction.Boss, 500f, 15f, 1f);
             AddCreature(scene, "Ent", "$enemy_ent", Character.Faction.ForestMonsters, 300f, 20f, 0.8f);
             AddCreature(scene, "Abomination", "$enemy_abomination", Character.Faction.ForestMonsters, 800f, 30f, 1f);
             AddCreature(scene, "ElakingMole", "$enemy_elakingmole", Character.Faction.MistlandsMonsters, 400f, 25f, 0.5f);

@@ -60,6 +60,29 @@ namespace StandInGame
             }
         }
 
+        [Command("creatures", "", "lists the living creatures with their health and distance")]
+        private static void Creatures(GameHost host, string[] args)
+        {
+            Player player = host.Player;
+            List<Character> creatures = Character.GetAllCharacters()
+                .Where(c => !(c is Player) && !c.IsDead())
+                .OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position))
+                .ToList();
+            foreach (Character creature in creatures)
+            {
+                Console.WriteLine(Name(creature)
+                    + " health " + creature.GetHealth().ToString("0.#", CultureInfo.InvariantCulture)
+                    + "/" + creature.GetMaxHealth().ToString("0.#", CultureInfo.InvariantCulture)
+                    + ", " + Vector3.Distance(creature.transform.position, player.transform.position).ToString("0.#", CultureInfo.InvariantCulture) + " m"
+                    + (creature.IsTamed() ? ", tamed" : string.Empty));
+            }
+
+            if (creatures.Count == 0)
+            {
+                Console.WriteLine("No creatures.");
+            }
+        }
+
         [Command("hurt", "<amount>", "the nearest enemy (blockable) or the world hits the player for that much slash damage")]
         private static void Hurt(GameHost host, string[] args)
         {

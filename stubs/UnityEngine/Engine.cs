@@ -260,9 +260,7 @@ namespace UnityEngine
     {
         public Collider collider { get; set; }
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     /// <summary>
@@ -301,7 +299,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     /// <summary>An upright capsule (the stand-in ignores its object's rotation) around center, its height end to end.</summary>

@@ -39,8 +39,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object obj) => obj != null;
-
         public override bool Equals(object other) => other is Object obj ? this == obj : other == null && IsDestroyed;
 
         public override int GetHashCode() => _instanceId;
@@ -82,9 +80,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)InstantiateObject(original, null, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)InstantiateObject(original, parent, position, rotation);
-
         private static Object InstantiateObject(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
             if (original == null)
@@ -124,11 +119,6 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject()
-            : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
             : this(name, Array.Empty<Type>())
         {
@@ -151,18 +141,12 @@ namespace UnityEngine
             }
         }
 
-        public GameObject gameObject => this;
-
         public Transform transform => (Transform)_components[0];
 
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy =>
             !IsDestroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public string tag { get; set; } = "Untagged";
-
-        public int layer { get; set; }
 
         public void SetActive(bool value)
         {
@@ -354,8 +338,6 @@ namespace UnityEngine
             GameObject clone = new GameObject(source.name, Array.Empty<Type>());
             clone._components.Clear();
             clone._activeSelf = source._activeSelf;
-            clone.tag = source.tag;
-            clone.layer = source.layer;
             map[source] = clone;
             foreach (Component component in source._components)
             {
@@ -420,8 +402,6 @@ namespace UnityEngine
             }
         }
 
-        public string tag => _gameObject?.tag;
-
         internal void Attach(GameObject owner) => _gameObject = owner;
 
         internal virtual void OnCloned()
@@ -431,16 +411,6 @@ namespace UnityEngine
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
 
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-
-        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
-
-        public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
-
-        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
 
@@ -528,8 +498,6 @@ namespace UnityEngine
 
         public Vector3 right => rotation * Vector3.right;
 
-        public Vector3 up => rotation * Vector3.up;
-
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -570,8 +538,6 @@ namespace UnityEngine
                 _parent._children.Add(this);
             }
         }
-
-        public Transform Find(string childName) => _children.FirstOrDefault(child => child.name == childName);
 
         /// <summary>True when this is the parent itself or lies anywhere below it.</summary>
         public bool IsChildOf(Transform parent)
@@ -653,8 +619,6 @@ namespace UnityEngine
             Awoken = false;
             Started = false;
         }
-
-        internal bool HasMessage(string message) => FindMessage(GetType(), message) != null;
 
         internal void SendMessageIfPresent(string message)
         {

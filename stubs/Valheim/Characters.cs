@@ -26,13 +26,11 @@ public partial class Character : MonoBehaviour
 
     public string m_name = string.Empty;
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
 
     /// <summary>Health of a level 1 character of this kind.</summary>
     public float m_health = 10f;
     public float m_walkSpeed = 2f;
     public float m_runSpeed = 5f;
-    public Action m_onDeath;
 
     protected ZNetView m_nview;
     protected SEMan m_seman;
@@ -188,7 +186,6 @@ public partial class Character : MonoBehaviour
     /// <summary>A dead creature is removed from the world (through the network scene when it is networked).</summary>
     protected virtual void OnDeath()
     {
-        m_onDeath?.Invoke();
         if (ZNetScene.instance != null && m_nview != null && m_nview.GetZDO() != null)
         {
             ZNetScene.instance.Destroy(gameObject);
@@ -465,20 +462,15 @@ public partial class Player : Humanoid
     public const float ArmorDurabilityLossPerHit = 1f;
 
     public float m_maxStamina = 100f;
-    public float m_staminaRegen = 6f;
     public float m_maxEitr = 100f;
     public float m_eitrRegen = 2f;
     public float m_regenDelay = 1f;
 
     private float m_stamina;
     private float m_eitr;
-    private float m_staminaRegenTimer;
     private float m_eitrRegenTimer;
     private Skills m_skills;
     private CraftingStation m_currentStation;
-    private bool m_noPlacementCost;
-    private bool m_pvp;
-    private bool m_teleporting;
     private Dictionary<string, string> m_knownTexts;
 
     protected override void Awake()
@@ -501,7 +493,7 @@ public partial class Player : Humanoid
         }
     }
 
-    /// <summary>Reads the local player's controls (block, WASD), regenerates stamina and eitr, moves.</summary>
+    /// <summary>Reads the local player's controls (block, WASD), regenerates eitr, moves.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Update()
     {
@@ -545,12 +537,6 @@ public partial class Player : Humanoid
 
     private void UpdateRegen(float dt)
     {
-        m_staminaRegenTimer -= dt;
-        if (m_staminaRegenTimer <= 0f)
-        {
-            m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt);
-        }
-
         m_eitrRegenTimer -= dt;
         if (m_eitrRegenTimer <= 0f)
         {
@@ -572,7 +558,6 @@ public partial class Player : Humanoid
     /// <summary>The player stays in the world when it dies.</summary>
     protected override void OnDeath()
     {
-        m_onDeath?.Invoke();
         m_blocking = false;
         Message(MessageHud.MessageType.Center, "$msg_youdied");
     }
@@ -624,11 +609,12 @@ public partial class Player : Humanoid
         m_currentStation = station;
     }
 
-    public bool NoCostCheat() => m_noPlacementCost;
+    /// <summary>The stand-in world has no placement cheat, PvP or teleports.</summary>
+    public bool NoCostCheat() => false;
 
-    public bool IsPVPEnabled() => m_pvp;
+    public bool IsPVPEnabled() => false;
 
-    public bool IsTeleporting() => m_teleporting;
+    public bool IsTeleporting() => false;
 
     public void AddKnownText(string label, string text)
     {

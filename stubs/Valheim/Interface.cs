@@ -65,8 +65,7 @@ public partial class InventoryGui : MonoBehaviour
 
     /// <summary>
     /// The game's rule: a damaged, repairable item whose recipe names the local player's current
-    /// station (its repair station, else its crafting station), usable and at the recipe's level or
-    /// higher.
+    /// station as its crafting station, usable and at the recipe's level or higher.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanRepair(ItemDrop.ItemData item)
@@ -87,11 +86,6 @@ public partial class InventoryGui : MonoBehaviour
             return false;
         }
 
-        if (player.NoCostCheat())
-        {
-            return true;
-        }
-
         CraftingStation station = player.GetCurrentCraftingStation();
         if (station == null || !station.m_canRepair || !station.CheckUsable(player, false) || ObjectDB.instance == null)
         {
@@ -99,7 +93,7 @@ public partial class InventoryGui : MonoBehaviour
         }
 
         Recipe recipe = ObjectDB.instance.GetRecipe(item);
-        CraftingStation recipeStation = recipe == null ? null : recipe.m_repairStation != null ? recipe.m_repairStation : recipe.m_craftingStation;
+        CraftingStation recipeStation = recipe != null ? recipe.m_craftingStation : null;
         if (recipeStation == null || recipeStation.m_name != station.m_name)
         {
             return false;

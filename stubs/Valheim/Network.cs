@@ -30,10 +30,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
 
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
 
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-
     public override string ToString() => UserID + ":" + ID;
 }
 
