@@ -1100,7 +1100,7 @@ namespace Lorvirix.EpicLootRaritySets
             return value
                 .Replace("Mouse0", "M1")
                 .Replace("Mouse1", "M2")
-                .Replace("Mouse2", "M3")
+                .Replace("Mouse2", "MMB")
                 .Replace("Mouse3", "M3")
                 .Replace("Mouse4", "M4")
                 .Replace("LeftControl", "Ctrl")

@@ -508,7 +508,7 @@ internal static class PetCommandController
                 return true;
             }
 
-            return false;
+            break;
         }
 
         float bestScore = float.MaxValue;

@@ -1660,7 +1660,7 @@ namespace Lorvirix.EpicLootRaritySets
             float healthBefore = GetHealthSafe(target);
             target.Heal(amount, true);
             float actualHealing = Mathf.Max(0f, GetHealthSafe(target) - healthBefore);
-            ApplyHealingShield(caster, target, amount);
+            ApplyHealingShield(caster, target, actualHealing);
             AddHealingPowerStack(caster);
             return actualHealing;
         }

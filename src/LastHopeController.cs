@@ -21,6 +21,7 @@ namespace Lorvirix.EpicLootRaritySets
         private static float _updateTimer;
         private static bool _assetRegistered;
         private static bool _loggedActivateFailure;
+        private static bool _loggedReadFailure;
         private static bool _loggedIconFailure;
 
         internal static void Initialize()
@@ -169,9 +170,9 @@ namespace Lorvirix.EpicLootRaritySets
             }
             catch (Exception error)
             {
-                if (!_loggedActivateFailure && EpicLootRaritySetsPlugin.Log != null)
+                if (!_loggedReadFailure && EpicLootRaritySetsPlugin.Log != null)
                 {
-                    _loggedActivateFailure = true;
+                    _loggedReadFailure = true;
                     EpicLootRaritySetsPlugin.Log.LogWarning("Could not read Last Hope magic effect. " + error.GetBaseException().Message);
                 }
 
@@ -329,7 +330,8 @@ namespace Lorvirix.EpicLootRaritySets
                 return false;
             }
 
-            if (GetCurrentBlocker(player) != item || GetLeftItem(player) != null)
+            ItemDrop.ItemData leftItem = GetLeftItem(player);
+            if (GetCurrentBlocker(player) != item || (leftItem != null && leftItem != item))
             {
                 return false;
             }

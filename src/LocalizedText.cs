@@ -122,7 +122,9 @@ namespace Lorvirix.EpicLootRaritySets
             }
 
             string normalized = language.Trim().ToLowerInvariant();
-            return normalized.StartsWith("es", StringComparison.Ordinal) ||
+            return normalized == "es" ||
+                   normalized.StartsWith("es-", StringComparison.Ordinal) ||
+                   normalized.StartsWith("es_", StringComparison.Ordinal) ||
                    normalized.IndexOf("spanish", StringComparison.Ordinal) >= 0 ||
                    normalized.IndexOf("espan", StringComparison.Ordinal) >= 0 ||
                    normalized.IndexOf("españ", StringComparison.Ordinal) >= 0 ||

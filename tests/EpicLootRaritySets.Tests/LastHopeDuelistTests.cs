@@ -103,6 +103,20 @@ namespace EpicLootRaritySets.Tests
         }
 
         [Fact]
+        public void DuelistRaisesALeftHandedTwoHandedBlockerToo()
+        {
+            // A two-handed weapon held in the left hand is the game's left item itself.
+            ObjectDB.instance.GetItemPrefab("SledgeIron").GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
+            MagicItem duelistMaul = new MagicItem { Rarity = ItemRarity.Magic };
+            duelistMaul.Effects.Add(new MagicItemEffect(MagicEffectType.Duelist, 40f));
+            GivePlain("SledgeIron", duelistMaul);
+            Game.Run("equip SledgeIron");
+            Game.Run("hold Mouse1");
+
+            Assert.Matches("Blocking with [^:]+: block power 48, deflection force 59", Game.Run("status"));
+        }
+
+        [Fact]
         public void DuelistGivesNothingToAOneHandedBlocker()
         {
             MagicItem duelistSword = new MagicItem { Rarity = ItemRarity.Magic };

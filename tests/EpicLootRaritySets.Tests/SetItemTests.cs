@@ -93,6 +93,10 @@ namespace EpicLootRaritySets.Tests
 
             Game.Run("language English");
             Assert.Contains("HelmetBronze: Marrowcaller Rite Hood [Rare", Game.Run("inventory"));
+
+            // Estonian starts with "es" too, and is not Spanish.
+            HarmonyLib.Traverse.Create(Localization.instance).Field("m_selectedLanguage").SetValue("Estonian");
+            Assert.Contains("HelmetBronze: Marrowcaller Rite Hood [Rare", Game.Run("inventory"));
         }
 
         [Fact]
