@@ -26,6 +26,16 @@ namespace EpicLootRaritySets.Tests
             Game.Player.GetInventory().AddItem(item);
         }
 
+        /// <summary>Gives a magic item on that base with only the Duelist effect, equips it and blocks with it.</summary>
+        private void BlockWithDuelist(string prefabName, float value)
+        {
+            MagicItem magicItem = new MagicItem { Rarity = ItemRarity.Magic };
+            magicItem.Effects.Add(new MagicItemEffect(MagicEffectType.Duelist, value));
+            GivePlain(prefabName, magicItem);
+            Game.Run("equip " + prefabName);
+            Game.Run("hold Mouse1");
+        }
+
         [Fact]
         public void LastHopeCancelsACriticalHitAndHealsToFull()
         {
@@ -83,11 +93,7 @@ namespace EpicLootRaritySets.Tests
         [Fact]
         public void DuelistRaisesTheTwoHandedBlockersBlockPowerWhileBlocking()
         {
-            MagicItem duelistMaul = new MagicItem { Rarity = ItemRarity.Magic };
-            duelistMaul.Effects.Add(new MagicItemEffect(MagicEffectType.Duelist, 40f));
-            GivePlain("SledgeIron", duelistMaul);
-            Game.Run("equip SledgeIron");
-            Game.Run("hold Mouse1");
+            BlockWithDuelist("SledgeIron", 40f);
             Game.Run("spawn Boar");
 
             // SledgeIron: block power 30, deflection force 50, damage 45 (35 blunt + 10 lightning).
@@ -107,11 +113,7 @@ namespace EpicLootRaritySets.Tests
         {
             // A two-handed weapon held in the left hand is the game's left item itself.
             ObjectDB.instance.GetItemPrefab("SledgeIron").GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
-            MagicItem duelistMaul = new MagicItem { Rarity = ItemRarity.Magic };
-            duelistMaul.Effects.Add(new MagicItemEffect(MagicEffectType.Duelist, 40f));
-            GivePlain("SledgeIron", duelistMaul);
-            Game.Run("equip SledgeIron");
-            Game.Run("hold Mouse1");
+            BlockWithDuelist("SledgeIron", 40f);
 
             Assert.Matches("Blocking with [^:]+: block power 48, deflection force 59", Game.Run("status"));
         }
@@ -119,11 +121,7 @@ namespace EpicLootRaritySets.Tests
         [Fact]
         public void DuelistGivesNothingToAOneHandedBlocker()
         {
-            MagicItem duelistSword = new MagicItem { Rarity = ItemRarity.Magic };
-            duelistSword.Effects.Add(new MagicItemEffect(MagicEffectType.Duelist, 50f));
-            GivePlain("SwordBronze", duelistSword);
-            Game.Run("equip SwordBronze");
-            Game.Run("hold Mouse1");
+            BlockWithDuelist("SwordBronze", 50f);
 
             string status = Game.Run("status");
             Assert.Contains("Magic effect Duelist: 50", status);
