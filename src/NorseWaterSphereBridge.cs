@@ -589,7 +589,7 @@ namespace Lorvirix.EpicLootRaritySets
         private static Character FindEnemyNearPoint(Player player, Vector3 point, float radius)
         {
             Character best = null;
-            float bestDistanceSqr = Mathf.Max(WaterSpherePullTickSeconds, radius);
+            float bestDistanceSqr = Mathf.Max(0.1f, radius);
             bestDistanceSqr *= bestDistanceSqr;
 
             foreach (Character character in Character.GetAllCharacters())
@@ -752,7 +752,7 @@ namespace Lorvirix.EpicLootRaritySets
                 return;
             }
 
-            radius = Mathf.Max(WaterSpherePullTickSeconds, radius);
+            radius = Mathf.Max(0.1f, radius);
             force = Mathf.Max(0f, force);
             if (force <= 0f)
             {
@@ -827,7 +827,7 @@ namespace Lorvirix.EpicLootRaritySets
                 return;
             }
 
-            float closeness = Mathf.Clamp01(distance / Mathf.Max(WaterSpherePullTickSeconds, radius));
+            float closeness = Mathf.Clamp01(distance / Mathf.Max(0.1f, radius));
             float pullSpeed = force * Mathf.Lerp(3.4f, 0.75f, closeness);
             Vector3 desiredVelocity = pullDirection * pullSpeed;
             if (body != null)
@@ -1010,7 +1010,7 @@ namespace Lorvirix.EpicLootRaritySets
                 SkillName = string.IsNullOrEmpty(skillName) ? "Heimdall" : skillName;
                 IconSet = iconSet;
                 MaxDuration = Mathf.Max(1f, maxDuration);
-                PullRadius = Mathf.Max(WaterSpherePullTickSeconds, pullRadius);
+                PullRadius = Mathf.Max(0.1f, pullRadius);
                 PullForce = Mathf.Max(0f, pullForce);
                 Elapsed = 0f;
                 PullTickAccumulator = 0f;
