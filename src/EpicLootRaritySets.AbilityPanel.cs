@@ -749,8 +749,7 @@ namespace Lorvirix.EpicLootRaritySets
             if (_dragging && Input.GetMouseButton(0) &&
                 RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, Input.mousePosition, null, out localPoint))
             {
-                Vector2 position = localPoint + _dragOffset;
-                _root.anchoredPosition = position;
+                _root.anchoredPosition = localPoint + _dragOffset;
             }
             else if (_dragging && Input.GetMouseButtonUp(0))
             {
@@ -876,9 +875,9 @@ namespace Lorvirix.EpicLootRaritySets
 
         private static Image CreateImage(string name, Transform parent, Sprite sprite, Color color)
         {
-            GameObject obj = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
-            obj.transform.SetParent(parent, false);
-            Image image = obj.GetComponent<Image>();
+            GameObject imageObject = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
+            imageObject.transform.SetParent(parent, false);
+            Image image = imageObject.GetComponent<Image>();
             image.sprite = sprite != null ? sprite : GetPanelSprite();
             image.color = color;
             image.raycastTarget = false;
@@ -887,9 +886,9 @@ namespace Lorvirix.EpicLootRaritySets
 
         private static Text CreateText(string name, Transform parent, string text, int fontSize, TextAnchor anchor, Color color)
         {
-            GameObject obj = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Text));
-            obj.transform.SetParent(parent, false);
-            Text label = obj.GetComponent<Text>();
+            GameObject textObject = new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(Text));
+            textObject.transform.SetParent(parent, false);
+            Text label = textObject.GetComponent<Text>();
             label.font = GetFont();
             label.fontSize = fontSize;
             label.alignment = anchor;
@@ -1045,8 +1044,7 @@ namespace Lorvirix.EpicLootRaritySets
                 return _hotfixConfigType;
             }
 
-            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (Assembly assembly in assemblies)
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 try
                 {
