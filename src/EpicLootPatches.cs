@@ -33,8 +33,7 @@ namespace Lorvirix.EpicLootRaritySets
         /// </summary>
         internal static bool CanRepairMagicItem(ItemDrop.ItemData item)
         {
-            EpicLoot.MagicItem magicItem;
-            if (!IsRepairCandidate(item, out magicItem))
+            if (!IsRepairCandidate(item, out _))
             {
                 return false;
             }

@@ -202,7 +202,7 @@ internal static class PetCommandController
 
     internal static bool ApplyToPet(Player owner, GameObject pet, Func<Character, bool> isValidTargetForPet)
     {
-        if (owner == null || !TryGetLivingPetCharacter(pet, out Character petCharacter))
+        if (owner == null || !TryGetLivingPetCharacter(pet, out _))
         {
             return false;
         }

@@ -132,7 +132,7 @@ namespace Lorvirix.EpicLootRaritySets
                 return false;
             }
 
-            if (!string.IsNullOrEmpty(magicItem.SetID) && RaritySetRegistry.TryGetSetInfo(magicItem.SetID, out LegendarySetInfo knownSet, out _))
+            if (!string.IsNullOrEmpty(magicItem.SetID) && RaritySetRegistry.TryGetSetInfo(magicItem.SetID, out _, out _))
             {
                 setId = magicItem.SetID;
                 return true;

@@ -287,7 +287,7 @@ namespace Lorvirix.EpicLootRaritySets
                 // A set with the same ID in this registry replaces the one the player reports;
                 // other sets are kept as they are but still add their effects to the result.
                 LegendarySetInfo activeSet = eligibleSet;
-                if (TryGetSetInfo(eligibleSet.ID, out LegendarySetInfo raritySet, out ItemRarity rarity) && raritySet != null)
+                if (TryGetSetInfo(eligibleSet.ID, out LegendarySetInfo raritySet, out _) && raritySet != null)
                 {
                     activeSet = raritySet;
                     usedRaritySet = true;
